@@ -1,0 +1,60 @@
+namespace ObveRa.Common
+{
+    using ObveRa.Common.Models;
+    using Autodesk.Revit.UI;
+    using System.ComponentModel;
+    using System.Windows;
+    using System.Windows.Input;
+    using System.Windows.Media;
+
+    /// <summary>
+    /// Display row for one product in a list; only Visible raises a change notification.
+    /// </summary>
+    public class ItemModel
+    {
+        private bool _visible;
+        public ImageSource ImagePath { get; set; }
+
+        public string CompanyName { get; set; }
+        public string ProductName { get; set; }
+        public string ButtonText { get; set; }
+        public SolidColorBrush BrushColor { get; set; }
+        public ICommand ButtonCommand { get; set; }
+        public ICommand HighlightButton { get; set; }
+
+        public RevitElement RevitElem { get; set; }
+        public ImageSource ButtonImage { get; set; }
+
+        /// <summary>
+        /// Unassigned, these stay Visibility.Visible, the enum's zero value, so the element shows.
+        /// </summary>
+        public Visibility IsImageButtonVisible { get; set; }
+        public Visibility IsProductImageVisible { get; set; }
+        public Visibility IsLinesVisible { get; set; }
+
+        public Thickness LinesSpacing { get; set; }
+        public Product Product { get; set; }
+        public bool Visible
+        {
+            get => _visible;
+            set
+            {
+                // Notifies only on an actual change; setting the same value again raises nothing.
+                if (_visible != value)
+                {
+                    _visible = value;
+                    OnPropertyChanged(nameof(Visible));
+                }
+
+            }
+        }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            // With no subscribers the event is null and nothing is raised.
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}

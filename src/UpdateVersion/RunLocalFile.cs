@@ -1,0 +1,13 @@
+using System.IO;
+
+namespace ObveRa.Common.UpdateVersion
+{
+    public static class RunLocalFile
+    {
+        public static void Action(string pathFile)
+        {
+            if (File.Exists(pathFile))
+                Utils.Hyperlink.Run(pathFile);
+        }
+    }
+}
