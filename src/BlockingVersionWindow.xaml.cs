@@ -117,7 +117,7 @@ namespace ObveRa.Common
 
         private void Version_Link(object sender, RoutedEventArgs e)
         {
-            Hyperlink.Run(EffectiveReleaseNotesUrl());
+            UrlHelper.OpenUrl(EffectiveReleaseNotesUrl());
         }
 
         private void Border_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

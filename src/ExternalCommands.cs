@@ -101,6 +101,7 @@ namespace ObveRa.Common
                         {
                             AppLogger.Instance.AddInformation("Project Matched Name: " + selectedProject.projectName);
                             AppLogger.Instance.AddInformation("Project Matched Id: " + selectedProject.projectId);
+                            ConfigurationManager.SelectedProjectId = selectedProject.projectId;
 
                             var projectSettingsWindow = new ProjectSettingsWindow(projectsList, selectedProject);
                             projectSettingsWindow.ShowDialog();

@@ -10,7 +10,7 @@ namespace ObveRa.Common
     /// <summary>
     /// Display row for one product in a list; only Visible raises a change notification.
     /// </summary>
-    public class ItemModel
+    public class ItemModel : INotifyPropertyChanged
     {
         private bool _visible;
         public ImageSource ImagePath { get; set; }
@@ -33,6 +33,21 @@ namespace ObveRa.Common
         public Visibility IsLinesVisible { get; set; }
 
         public Thickness LinesSpacing { get; set; }
+
+        public string CompanyNameTooltip { get; set; }
+        public string ProductNameTooltip { get; set; }
+        public string ButtonTooltip { get; set; }
+        public string Tag01 { get; set; }
+        public string Tag02 { get; set; }
+        public string Tag03 { get; set; }
+        public string Tag01Tooltip { get; set; }
+        public string Tag02Tooltip { get; set; }
+        public string Tag03Tooltip { get; set; }
+        public bool MultipleValues01 { get; set; }
+        public bool MultipleValues02 { get; set; }
+        public bool MultipleValues03 { get; set; }
+        /// <summary>"Select" or "Unselect": the row's selection button text.</summary>
+        public string Selection { get; set; }
         public Product Product { get; set; }
         public bool Visible
         {

@@ -9,8 +9,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Autodesk.Windows;
-using Forms = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 using ObveRa.Common.Utils;
+using static ObveRa.Common.Utils.VisualTreeSearch;
 
 namespace ObveRa.Common
 {
@@ -138,7 +139,7 @@ namespace ObveRa.Common
 
         private void MhBrowse_Click(object sender, RoutedEventArgs e)
         {
-            using (var openFileDialog = new Forms.OpenFileDialog())
+            using (var openFileDialog = new WinForms.OpenFileDialog())
             {
                 openFileDialog.Title = "Select Shared Parameters File";
                 openFileDialog.Filter = "Text files (*.txt)|*.txt|All files (*.*)|*.*";
@@ -177,7 +178,7 @@ namespace ObveRa.Common
                 // Shown through the helper with this window passed in, instead of calling
                 // ShowDialog on the Forms dialog directly.
                 var result = RevitWindowHelper.ShowWinFormsDialog(this, openFileDialog);
-                if (result != Forms.DialogResult.OK)
+                if (result != WinForms.DialogResult.OK)
                     return;
 
                 var selectedPath = openFileDialog.FileName;

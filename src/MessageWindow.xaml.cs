@@ -106,17 +106,17 @@ namespace ObveRa.Common
         }
 
         /// <summary>
-        /// Modal; blocks until closed. With errorMessage set, the text is kept for the error report
+        /// Modal; blocks until closed. With isError set, the text is kept for the error report
         /// and the Report Error button is shown.
         /// </summary>
-        public static void Show(string message, bool errorMessage = false)
+        public static void Show(string message, bool isError = false)
         {
             MessageWindow dialog = new MessageWindow();
 
             dialog.DaldavelVersion.Text = ConfigurationManager.VersionEnvironment;
             dialog.labelMessage.Text = message;
 
-            if (errorMessage)
+            if (isError)
             {
                 exError = message;
                 dialog.ReportErrorButton.Visibility = Visibility.Visible;

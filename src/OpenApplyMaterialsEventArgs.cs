@@ -12,5 +12,8 @@ namespace ObveRa.Common
         public Product Product { get; set; }
         public RevitElement RevitElement { get; set; }
         public List<RevitElement>  RevitElements { get; set; }
+        public string ProjectId { get; set; }
+        public List<Product> Products { get; set; }
+        public List<ScheduleCustomColumn> CustomProp { get; set; }
     }
 }

@@ -22,7 +22,7 @@ namespace ObveRa.Common
     public class ProductsAssetsViewModel : ViewModelBase
     {
         private List<RevitElement> selectedRevitElements;
-        private ScheduleViewModel.PreviewItems previewItem;
+        private Forms.ViewModels.ScheduleViewModel.PreviewItems previewItem;
 
         // CRITICAL: Sentinel must NOT be a real category ID
         private const string SelectAllCategoryId = "__ALL__";
@@ -47,7 +47,7 @@ namespace ObveRa.Common
         private string emptyButtonText;
         private string syncTime;
         private SortedItem sortedItem;
-        private ScheduleViewModel.TagHeaderObject tagHeaderObject;
+        private Forms.ViewModels.ScheduleViewModel.TagHeaderObject tagHeaderObject;
         public List<ScheduleCustomColumn> customProperties;
 
         private bool _canCloseWindow;
@@ -92,7 +92,7 @@ namespace ObveRa.Common
 
             SortedItem = new SortedItem();
 
-            TagHeaderObject = new ScheduleViewModel.TagHeaderObject();
+            TagHeaderObject = new Forms.ViewModels.ScheduleViewModel.TagHeaderObject();
 
             selectedRevitElements = new List<RevitElement>();
             SelectedElements = new ObservableCollection<RevitElement>();
@@ -100,7 +100,7 @@ namespace ObveRa.Common
 
             RevitElements = existingRevitElements;
 
-            PreviewItem = ScheduleViewModel.PreviewItemsFactory.GeneratePreview(selectedElm);
+            PreviewItem = Forms.ViewModels.ScheduleViewModel.PreviewItemsFactory.GeneratePreview(selectedElm);
             // A family stands for all of its types, and any selection applies to each of them.
             if (selectedElm.ElementType == RevitElementType.Family)
             {
@@ -633,7 +633,7 @@ namespace ObveRa.Common
             }
         }
 
-        public ScheduleViewModel.PreviewItems PreviewItem
+        public Forms.ViewModels.ScheduleViewModel.PreviewItems PreviewItem
         {
             get { return previewItem; }
             set
@@ -775,7 +775,7 @@ namespace ObveRa.Common
             set { this.selectedProduct = value; }
         }
 
-        public ScheduleViewModel.TagHeaderObject TagHeaderObject
+        public Forms.ViewModels.ScheduleViewModel.TagHeaderObject TagHeaderObject
         {
             get => tagHeaderObject;
             set

@@ -99,7 +99,7 @@ namespace ObveRa.Common
         }
         private void Leia_Link(object sender, RoutedEventArgs e)
         {
-            Hyperlink.Run("https://vendor.example/leia/");
+            UrlHelper.OpenUrl("https://vendor.example/leia/");
         }
         #endregion
     }

@@ -79,8 +79,14 @@ namespace ObveRa.Common
 
 
             var selectedProjectId = Startup.ProjectExtensibleStorage.RetrieveVariableFromDocument("SelectedProjectId");
-            MainFrame.Navigate(new RevitAssetsWindow(selectedProjectId, this, RevitElementType.Type));
+            MainFrame.Navigate(CreateFirstPage(selectedProjectId));
 
+        }
+
+        /// <summary>The page the frame opens on; the products frame opens on the schedule instead.</summary>
+        protected virtual System.Windows.Controls.Page CreateFirstPage(string selectedProjectId)
+        {
+            return new RevitAssetsWindow(selectedProjectId, this, RevitElementType.Type);
         }
 
         // show after reposition

@@ -1,4 +1,5 @@
 using ObveRa.Common.Utils;
+using static ObveRa.Common.Utils.VisualTreeSearch;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

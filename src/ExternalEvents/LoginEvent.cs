@@ -41,6 +41,24 @@ namespace ObveRa.Common.ExternalEvents
 			}
 		}
 
+		/// <summary>
+		/// Keeps the token a finished sign-in hands back, with the email it carries, in the
+		/// registry and the session. A token that isn't a JWT is refused.
+		/// </summary>
+		public static bool StoreSession(string token)
+		{
+			if (!Utils.TokenUtils.CanReadToken(token))
+				return false;
+
+			string email = Utils.TokenUtils.TryGetEmail(token);
+			Service.RegistryService.RegisterToken(token);
+			Service.RegistryService.RegisterUserEmail(email, token);
+			ConfigurationManager.access_token = token;
+			ConfigurationManager.UserEmail = email;
+			ConfigurationManager.Login = true;
+			return true;
+		}
+
 		public static void CloseLoginWindow()
 		{
 			if (window != null)

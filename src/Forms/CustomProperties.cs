@@ -2,15 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Daldavel.Compression;
-using Daldavel.ClientData.Models;
-using ObveRa.Common.Handlers;
 using ObveRa.Common.Models;
 using ObveRa.Common.Service;
 using ObveRa.Common.Utils;
 using ObveRa.Common.Forms.Controllers;
 using ObveRa.Common.DTO;
-using ObveRa.Common.ApiGateway;
 using Newtonsoft.Json;
 namespace ObveRa.Common.Forms
 {

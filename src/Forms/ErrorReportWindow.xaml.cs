@@ -6,8 +6,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Daldavel.Compression;
-using Daldavel.ClientData.Models;
 using ObveRa.Common.Utils;
 using ObveRa.Common.Forms.Controllers;
 using Newtonsoft.Json;

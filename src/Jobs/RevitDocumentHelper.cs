@@ -3,7 +3,7 @@ using ObveRa.Common.ModelServices;
 using System;
 using System.IO;
 
-namespace ObveRa.Common.Jobs
+namespace ObveRa.Common.Services.Revit
 {
     /// <summary>
     /// Helper class for performing operations on the Revit document

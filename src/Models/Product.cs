@@ -141,4 +141,10 @@ namespace ObveRa.Common.Models
         public string Color { get; set; } = "";
 
     }
+
+    public class MetricDatum
+    {
+        [JsonProperty("value")]
+        public double Value { get; set; }
+    }
 }

@@ -198,4 +198,59 @@ namespace ObveRa.Common.Models
             return false;
         }
     }
+
+    public class RevitType : RevitElement
+    {
+        /// <summary>
+        /// A Revit element type. Its product link is read from the element's storage; a product
+        /// passed in is taken as the one it holds.
+        /// </summary>
+        public RevitType(Element element, RevitFamily? family = null, Product? product = null)
+        {
+            Name = element.Name;
+            CategoryName = element.Category?.Name;
+            CategoryId = element.Category?.Id;
+            ElementId = element.Id;
+            ElementType = RevitElementType.Type;
+            Family = family;
+            DaldavelProductId = Startup.DaldavelService.ReadProduct(this);
+            DaldavelScheduleRowId = Startup.DaldavelService.ReadRowId(this);
+            if (product != null)
+            {
+                DaldavelProductId = product.ProductId;
+                DaldavelCompanyId = product.CompanyId;
+                DaldavelCategories = product.Categories!;
+                DaldavelScheduleRowId = product.scheduleRowId;
+            }
+        }
+
+        public RevitElement? Family { get; set; }
+
+        internal override bool HighlightInstances()
+        {
+            var instances = Startup.RevitCollectorService.GetInstancesOfElementType(ElementId);
+            if (!instances.Any())
+                return false;
+
+            Startup.RevitCollectorService.HighlightElementsInCurrentView(instances);
+            return true;
+        }
+    }
+
+    public class RevitMaterial : RevitElement
+    {
+        public RevitMaterial(Element materialElement)
+        {
+            Name = materialElement.Name;
+            CategoryName = materialElement.Category?.Name;
+            CategoryId = materialElement.Category?.Id;
+            ElementId = materialElement.Id;
+            ElementType = RevitElementType.Material;
+            Class = (materialElement as Autodesk.Revit.DB.Material)?.MaterialClass ?? string.Empty;
+            DaldavelProductId = Startup.DaldavelService.ReadProduct(this);
+            DaldavelScheduleRowId = Startup.DaldavelService.ReadRowId(this);
+        }
+
+        public string Class { get; set; }
+    }
 }

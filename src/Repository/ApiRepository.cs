@@ -2,7 +2,6 @@ using ObveRa.Common.DTO;
 using ObveRa.Common.Models;
 using ObveRa.Common.Service;
 using ObveRa.Common.Utils;
-using ObveRa.Resources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -7,7 +7,7 @@ namespace ObveRa.Common.UpdateVersion
         public static void Action(string pathFile)
         {
             if (File.Exists(pathFile))
-                Utils.Hyperlink.Run(pathFile);
+                Utils.UrlHelper.OpenUrl(pathFile);
         }
     }
 }

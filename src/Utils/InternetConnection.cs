@@ -37,8 +37,8 @@ namespace ObveRa.Common.Utils
             }
         }
 
-        // Target server
-        private static readonly string _connectionCheckUrl = "https://vendor-portal.example/";
+        // Target server: the website of the environment in use
+        private static string _connectionCheckUrl => ConfigurationManager.DaldavelWebsite + "/";
         private static readonly TimeSpan _timeout = System.TimeSpan.FromSeconds(10);
     }
 }

@@ -9,7 +9,7 @@ namespace ObveRa.Common.Utils
         /// hard. The "..." is added beyond maxLength. Example: "The quick brown fox" with 10 gives
         /// "The quick...". maxLength must be non-negative.
         /// </summary>
-        public static string TrimSmart(string input, int maxLength)
+        public static string TrimSmart(this string input, int maxLength)
         {
             if (string.IsNullOrEmpty(input))
                 return input;
