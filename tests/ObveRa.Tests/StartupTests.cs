@@ -6,6 +6,18 @@ namespace ObveRa.Tests;
 public class StartupTests
 {
     [Fact]
+    public void ApiUrl_FollowsTheEnvironmentAndTheDevelopmentSettings()
+    {
+        using var backend = new TestBackend();
+        Assert.Equal(backend.ApiUrl, ConfigurationManager.ApiUrl);
+        Assert.Equal(backend.Url + "/login", ConfigurationManager.LoginWebsite);
+
+        ConfigurationManager.DaldavelEnvironment = "production";
+        Assert.NotEqual(backend.ApiUrl, ConfigurationManager.ApiUrl);
+        Assert.StartsWith("https://", ConfigurationManager.ApiUrl);
+    }
+
+    [Fact]
     public void ProjectStorage_SavesReadsAndRemovesVariablesInTheModel()
     {
         var host = new AddinHost();
