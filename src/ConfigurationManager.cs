@@ -36,7 +36,7 @@ namespace ObveRa.Common
         public static string LoginWebsite => DaldavelWebsite + "/login";
 
         /// <summary>The add-in's settings folder, where Daldavel.config, the log and the keynote copies live.</summary>
-        public static string Location => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Daldavel", "ObveRa");
+        public static string Location => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Daldavel", "ObveRa");
 
         // Identity data every element type and material carries.
         public static BuiltInParameter ProductName => BuiltInParameter.ALL_MODEL_MODEL;
