@@ -76,7 +76,7 @@ public static class BackendApp
             lock (gate)
             {
                 if (Project(id) == null) return NoProject(id);
-                // A daldavel column can be asked for by its feature column id (what the add-in sends) or its own id.
+                // Daldavel columns are asked for by their feature column id.
                 var featureOf = Section("scheduleColumns", id).ToDictionary(c => Json.S(c, "Id") ?? "", c => Json.S(Json.P(c, "fieldMetaData"), "daldavelFeatureColumnId"), StringComparer.OrdinalIgnoreCase);
                 var matched = Products(id).Where(p =>
                     (categoryIds.Count == 0 || Json.Arr(p, "Categories").Any(c => categoryIds.Contains(Json.S(c, "CategoryId") ?? "")))
@@ -87,7 +87,7 @@ public static class BackendApp
                 {
                     var copy = p.DeepClone().AsObject();
                     copy["customColumns"] = Keep(p, "customColumns", customIds.Contains);
-                    copy["daldavelColumns"] = Keep(p, "daldavelColumns", c => featureIds.Contains(c) || featureIds.Contains(featureOf.GetValueOrDefault(c) ?? ""));
+                    copy["daldavelColumns"] = Keep(p, "daldavelColumns", c => featureIds.Contains(featureOf.GetValueOrDefault(c) ?? ""));
                     copy["specialColumns"] = Keep(p, "specialColumns", specialIds.Contains);
                     return Json.Absolutize(copy, req);
                 });
@@ -133,8 +133,8 @@ public static class BackendApp
                     updatedRows++;
                     foreach (var col in Json.Arr(row, "columns"))
                     {
-                        var src = Json.P(col, "data") as JsonObject ?? col as JsonObject;
-                        string? colId = Json.S(src, "scheduleCustomColumnId") ?? Json.S(col, "scheduleCustomColumnId");
+                        var src = col as JsonObject;
+                        string? colId = Json.S(src, "scheduleCustomColumnId");
                         var data = ColumnData(product).FirstOrDefault(d => Json.Eq(Json.S(d, "scheduleCustomColumnId"), colId));
                         if (src == null || data == null) { unknownColumns.Add(colId); continue; }
                         var options = products.SelectMany(ColumnData).Where(d => Json.Eq(Json.S(d, "scheduleCustomColumnId"), colId)).SelectMany(d => Json.Arr(d, "boundedData"));

@@ -156,7 +156,7 @@ public class ApiTests
         ConfigurationManager.access_token = null;
         using var client = new HttpClient();
 
-        foreach (var (version, status) in new[] { ("2.4.0", "ok"), ("2.3.1", "soft_update"), ("2.1.0", "deprecated"), ("1.9.0", "hard_update") })
+        foreach (var (version, status) in new[] { (ConfigurationManager.AddinVersion, "ok"), ("0.9.5", "soft_update"), ("0.9.0", "deprecated"), ("0.7.2", "hard_update") })
         {
             var response = await Startup.ApiService.CheckAddinVersionAsync(version, "2025", ConfigurationManager.AddinEnvironment);
             Assert.Equal(status, response.Status);
