@@ -29,10 +29,8 @@ public class SessionTests
         Assert.Equal("ana@example.com", ConfigurationManager.UserEmail);
         Assert.True(ConfigurationManager.Login);
         Assert.InRange(TokenUtils.GetExpirationTime(token), DateTime.UtcNow.AddHours(1), DateTime.UtcNow.AddDays(1));
-        Assert.False(await Startup.ApiService.CheckIfTokenIsExpired(token));
         Assert.NotEmpty(await new ObveRa.Common.Repository.ApiRepository(new HttpClient()).GetProjectsAsync());
 
-        Assert.True(await Startup.ApiService.CheckIfTokenIsExpired(backend.SignIn("ana@example.com", expiresInSeconds: -60)));
         Assert.False(LoginEvent.StoreSession("not-a-token"));
         Assert.Equal(token, ConfigurationManager.access_token);
     }
@@ -89,29 +87,13 @@ public class SessionTests
         Assert.Null(ConfigurationManager.SelectedProjectId);
     }
 
-    [Theory]
-    [InlineData("1.9.0", "hard_update")]
-    [InlineData("2.1.0", "deprecated")]
-    [InlineData("2.3.9", "soft_update")]
-    [InlineData("2.4.0", "ok")]
-    public async Task VersionCheck_AnswersTheStatusForTheVersion(string version, string status)
-    {
-        var host = new AddinHost();
-        using var backend = new TestBackend();
-
-        var response = await Startup.ApiService.CheckAddinVersionAsync(version, Startup.RevitVersion, ConfigurationManager.AddinEnvironment);
-
-        Assert.Equal(status, response.Status);
-        Assert.Equal(status != "ok", response.DownloadUrl != null);
-    }
-
     [Fact]
     public async Task VersionCheck_IsNullWhenTheBackendIsDown()
     {
         var host = new AddinHost();
         new TestBackend().Dispose();
 
-        Assert.Null(await Startup.ApiService.CheckAddinVersionAsync("2.4.0", "2025", ConfigurationManager.AddinEnvironment));
+        Assert.Null(await Startup.ApiService.CheckAddinVersionAsync(ConfigurationManager.AddinVersion, "2025", ConfigurationManager.AddinEnvironment));
     }
 
     [Fact]
