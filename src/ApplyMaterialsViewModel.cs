@@ -140,7 +140,7 @@ namespace ObveRa.Common
             {
                 // A family counts as selected only when every one of its types is linked to this
                 // product and schedule row; a family with no type list counts as unselected.
-                var isProductSelected = family.RevitTypes?.All(t => t.DaldavelProductId == SelectedProduct.ProductId && t.DaldavelScheduleRowId == selectedProduct.scheduleRowId) ?? false;
+                var isProductSelected = family.RevitTypes?.All(t => IsSelected(t)) ?? false;
                 var familyItem = CreateProductModel(family, isProductSelected);
 
                 ProductItems.Add(familyItem);
@@ -151,7 +151,7 @@ namespace ObveRa.Common
                 // null.
                 foreach (var type in family.RevitTypes)
                 {
-                    var typeItem = CreateProductModel(type, type.DaldavelProductId == SelectedProduct.ProductId && type.DaldavelScheduleRowId == SelectedProduct.scheduleRowId);
+                    var typeItem = CreateProductModel(type, IsSelected(type));
 
                     ProductItems.Add(typeItem);
 
@@ -163,10 +163,18 @@ namespace ObveRa.Common
             // them.
             foreach (var material in RevitElements.OfType<RevitMaterial>().OrderBy(m => m.Name))
             {
-                var isProductSelected = material.DaldavelProductId == SelectedProduct.ProductId && material.DaldavelScheduleRowId == selectedProduct.scheduleRowId;
+                var isProductSelected = IsSelected(material);
                 var materialItem = CreateMaterialModel(material, isProductSelected);
                 ProductItems.Add(materialItem);
             }
+        }
+
+        /// <summary>
+        /// A row starts selected when its element holds this product and schedule row.
+        /// </summary>
+        protected virtual bool IsSelected(RevitElement element)
+        {
+            return element.DaldavelProductId == SelectedProduct.ProductId && element.DaldavelScheduleRowId == SelectedProduct.scheduleRowId;
         }
 
         /// <summary>

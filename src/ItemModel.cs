@@ -8,17 +8,24 @@ namespace ObveRa.Common
     using System.Windows.Media;
 
     /// <summary>
-    /// Display row for one product in a list; only Visible raises a change notification.
+    /// Display row for one product in a list; only Visible, BrushColor and Selection raise a
+    /// change notification (the last two change when a row's Select button is pressed).
     /// </summary>
     public class ItemModel : INotifyPropertyChanged
     {
         private bool _visible;
+        private SolidColorBrush _brushColor;
+        private string _selection;
         public ImageSource ImagePath { get; set; }
 
         public string CompanyName { get; set; }
         public string ProductName { get; set; }
         public string ButtonText { get; set; }
-        public SolidColorBrush BrushColor { get; set; }
+        public SolidColorBrush BrushColor
+        {
+            get => _brushColor;
+            set { _brushColor = value; OnPropertyChanged(nameof(BrushColor)); }
+        }
         public ICommand ButtonCommand { get; set; }
         public ICommand HighlightButton { get; set; }
 
@@ -47,7 +54,11 @@ namespace ObveRa.Common
         public bool MultipleValues02 { get; set; }
         public bool MultipleValues03 { get; set; }
         /// <summary>"Select" or "Unselect": the row's selection button text.</summary>
-        public string Selection { get; set; }
+        public string Selection
+        {
+            get => _selection;
+            set { _selection = value; OnPropertyChanged(nameof(Selection)); }
+        }
         public Product Product { get; set; }
         public bool Visible
         {

@@ -148,7 +148,7 @@ namespace ObveRa.Common
         //Tag Filtering Trigger
         public void SetTagFilter(TagColumn tag, List<(string Value, bool IsContains)> values)
         {
-            if (tag == TagColumn.Tag01)
+            if (tag == TagColumn.None)
             {
                 // User unchecked "Select All" → clear everything
                 ClearAllTagFilters();
@@ -482,6 +482,24 @@ namespace ObveRa.Common
 
         // Event to notify Launcher to close the window after Apply button is clicked
         public event EventHandler CloseRequested;
+
+        /// <summary>
+        /// Called by the page once it has applied the selection: the page may close, and its host
+        /// goes back to the Revit assets.
+        /// </summary>
+        public void SelectionApplied()
+        {
+            CanCloseWindow = true;
+            CloseRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Leaves the page without applying: its host goes back to the Revit assets.
+        /// </summary>
+        public void ReturnToRevitAssets()
+        {
+            OpenApplyMaterialsRequested?.Invoke(this, new OpenApplyMaterialsEventArgs { ProjectId = selectedProjectId, Product = SelectedProduct, RevitElements = RevitElements });
+        }
 
 
 
