@@ -48,6 +48,9 @@ namespace ObveRa.Common
             Mouse.OverrideCursor = Cursors.Wait;
             InitializeComponent();
             parentWindow = window;
+            // A page has no Closing event of its own: the guard runs on the host window's.
+            if (parentWindow != null)
+                parentWindow.Closing += WindowClosing;
             // Theme is applied before the view model is built because the view model receives the
             // same merged dictionary and reads resources from it.
             Theme.ApplyDarkLightMode(this.Resources.MergedDictionaries[0]);

@@ -228,8 +228,9 @@ namespace ObveRa.Common.Models
 
         internal override bool HighlightInstances()
         {
+            // Null when the stored type no longer resolves in the model.
             var instances = Startup.RevitCollectorService.GetInstancesOfElementType(ElementId);
-            if (!instances.Any())
+            if (instances == null || !instances.Any())
                 return false;
 
             Startup.RevitCollectorService.HighlightElementsInCurrentView(instances);

@@ -10,6 +10,16 @@ namespace Autodesk.Revit.DB
     {
         internal FailuresAccessor(Document document) { Document = document; }
         public Document Document { get; }
+        public IList<FailureMessageAccessor> GetFailureMessages() => new List<FailureMessageAccessor>();
+        public void DeleteWarning(FailureMessageAccessor failure) { }
+    }
+
+    public enum FailureSeverity { None = 0, Warning = 1, Error = 2, DocumentCorruption = 3 }
+
+    public class FailureMessageAccessor
+    {
+        internal FailureMessageAccessor() { }
+        public FailureSeverity GetSeverity() => FailureSeverity.Warning;
     }
 
     public interface IFailuresPreprocessor
