@@ -204,6 +204,8 @@ namespace ObveRa.Common
         {
             SyncWindow syncWindow = new SyncWindow();
             syncWindow.ShowDialog();
+            // The sync writes product data to the model and the last-sync time: show them.
+            ViewModel.RefreshData();
         }
 
         /// <summary>
