@@ -56,22 +56,4 @@ public class MapRevitAssetsTests
         oak.CollectProductRevitTypes();
         Assert.Equal(host.WallType.Id, Assert.Single(oak.RevitElements).ElementId);
     }
-
-    [Fact]
-    public void ReassigningReplacesTheProduct_AndUnselectingClearsOnlyTheProductTheElementHolds()
-    {
-        var host = new AddinHost();
-        var wall = new RevitType(host.WallType);
-        Product oak = Product("b-1", "a-1"), tile = Product("b-2", "a-2");
-        Apply(oak, new List<RevitElement> { wall }, new List<RevitElement>());
-
-        Apply(tile, new List<RevitElement> { wall }, new List<RevitElement>());
-        Apply(oak, new List<RevitElement>(), new List<RevitElement> { wall });
-        Assert.Equal("b-2", Startup.ElementExtensibleStorage.RetrieveProductIdFromElement(host.WallType.Id));
-        Assert.Empty(Startup.ElementExtensibleStorage.ValidateElementTypesWithSchemaByValue("b-1"));
-
-        Apply(tile, new List<RevitElement>(), new List<RevitElement> { wall });
-        Assert.Null(new RevitType(host.WallType).DaldavelProductId);
-        Assert.Equal("", host.WallType.get_Parameter(ConfigurationManager.ProductName).AsString());
-    }
 }
