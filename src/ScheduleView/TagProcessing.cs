@@ -93,7 +93,7 @@ namespace ObveRa.Common.ScheduleView
         }
 
         // Categorize the name of the tag and determine the value accordingly.
-        private static string GetRevitValue(string tagName, List<RevitElement> revitElements, List<ScheduleCustomColumn> customProperties)
+        internal static string GetRevitValue(string tagName, List<RevitElement> revitElements, List<ScheduleCustomColumn> customProperties)
         {
             switch (tagName)
             {
@@ -148,7 +148,7 @@ namespace ObveRa.Common.ScheduleView
         /// column holds more than one value, e.g. two metrics 3 and 5 give ("3, 5", true). Any
         /// other TypeName gives ("-", false).
         /// </summary>
-        private static (string text, bool isLink) GetCustomElement(ProductCustomColumn customColumn)
+        internal static (string text, bool isLink) GetCustomElement(ProductCustomColumn customColumn)
         {
             if (customColumn != null)
             {

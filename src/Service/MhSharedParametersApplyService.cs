@@ -1,14 +1,93 @@
-// PLACEHOLDER (issue 7): compile-level shape only.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using Autodesk.Revit.DB;
 using ObveRa.Common.Models;
+using ObveRa.Common.ScheduleView;
 
 namespace ObveRa.Common.Service
 {
+    /// <summary>
+    /// Writes each product's schedule values into the enabled MH shared parameters of the types
+    /// (MH_&lt;name&gt;) and materials (MH_M_&lt;name&gt;) linked to it.
+    /// </summary>
     public static class MhSharedParametersApplyService
     {
+        /// <returns>The number of parameter values set.</returns>
         public static int ApplyToLinkedTypes(Document doc, List<MhSharedParameterDefinition> definitions, List<Product> products)
-            => throw new NotImplementedException();
+        {
+            if (doc == null || definitions == null || products == null)
+                return 0;
+
+            var enabledIds = SharedParametersSyncService.ReadProjectState().EnabledParameterIds;
+            var enabled = definitions.Where(d => d != null && enabledIds.Contains(d.Id)).ToList();
+            if (enabled.Count == 0)
+                return 0;
+
+            int count = 0;
+            using (var tx = new Transaction(doc, "Apply MH Parameters"))
+            {
+                tx.Start();
+                foreach (var product in products)
+                {
+                    foreach (var linked in product.RevitElements)
+                    {
+                        bool isMaterial = linked.ElementType == RevitElementType.Material;
+                        if (!isMaterial && linked.ElementType != RevitElementType.Type)
+                            continue;
+
+                        Element element = doc.GetElement(linked.ElementId);
+                        if (element == null)
+                            continue;
+
+                        foreach (var definition in enabled)
+                        {
+                            string paramName = isMaterial
+                                ? SharedParametersSyncService.ToMaterialRevitParamName(definition.RevitParamName)
+                                : definition.RevitParamName;
+                            // A parameter that is not bound to the element's category is absent and skipped.
+                            Parameter param = element.LookupParameter(paramName);
+                            var column = FindColumn(product, definition.Id);
+                            if (param == null || param.IsReadOnly || column == null)
+                                continue;
+
+                            string text = TagProcessing.GetCustomElement(column).text;
+                            if (SetValue(param, text == "-" ? string.Empty : text))
+                                count++;
+                        }
+                    }
+                }
+                tx.Commit();
+            }
+
+            return count;
+        }
+
+        private static ProductCustomColumn FindColumn(Product product, string scheduleColumnId)
+        {
+            if (!Guid.TryParse(scheduleColumnId, out Guid columnId))
+                return null;
+
+            return new[] { product.customColumns, product.daldavelColumns, product.specialColumns }
+                .Where(list => list != null)
+                .SelectMany(list => list)
+                .FirstOrDefault(c => c?.Data?.ScheduleCustomColumnId == columnId);
+        }
+
+        private static bool SetValue(Parameter param, string text)
+        {
+            switch (param.StorageType)
+            {
+                case StorageType.String:
+                    return param.Set(text);
+                case StorageType.Double:
+                    return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) && param.Set(number);
+                case StorageType.Integer:
+                    return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int integer) && param.Set(integer);
+                default:
+                    return false;
+            }
+        }
     }
 }
