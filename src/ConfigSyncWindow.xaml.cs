@@ -31,7 +31,8 @@ namespace ObveRa.Common
             ViewModel = new ConfigSyncViewModel(Resources.MergedDictionaries.First());
             ViewModel.KeynotePathErrorMessage = keynoteErrorMessage;
             DataContext = ViewModel;
-            RevitWindowHelper.PrepareDialog(this);
+            RevitWindowHelper.AttachOwnerToRevit(this);
+            Loaded += (_, __) => RevitWindowHelper.CenterOverRevit(this);
 
             directionBoxes = new Dictionary<string, ComboBox>
             {

@@ -181,7 +181,7 @@ namespace ObveRa.Common
 
                 ViewModel.SyncTime = "Uploading Data to Daldavel";
                 var result = await Startup.ApiService.UpdateScheduleRowsAsync(projectId, dto);
-                FinalizeSyncUI(true);
+                FinalizeSyncUI(result);
             }
             catch (Exception ex)
             {

@@ -174,10 +174,11 @@ public class SyncTests
             tx.Commit();
         }
         var markColumn = new ScheduleCustomColumn { Id = Guid.NewGuid().ToString(), Name = "Revit Material Mark", DataSource = "Revit" };
+        var unknownColumn = new ScheduleCustomColumn { Id = Guid.NewGuid().ToString(), Name = "Revit Phase", DataSource = "Revit" };
         List<ColumnData> Build() => SyncDirectionService.BuildColumns(SyncDirectionService.SyncSettings.Read(),
-            new List<ScheduleCustomColumn> { markColumn }, new List<RevitElement> { material }, new List<Element>(),
+            new List<ScheduleCustomColumn> { markColumn, unknownColumn }, new List<RevitElement> { material }, new List<Element>(),
             new List<Material> { host.Concrete }, new Product(), null, keynoteFile);
-        Assert.Equal("C-1", Build().Single().Value);
+        Assert.Equal("C-1", Build().Single().Value); // a Revit column the model has no value for is not sent
 
         // ConfigSyncWindow.Save_Click
         Assert.True(TypeKeynoteUtils.TryValidateKeynoteFilePath(keynoteFile, out _));
