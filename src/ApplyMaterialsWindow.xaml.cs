@@ -112,8 +112,17 @@ namespace ObveRa.Common
                 return;
             }
 
-            Product product = ViewModel.SelectedProduct;
+            ApplyInOneTransaction(ViewModel.SelectedProduct, ViewModel.SelectedElements, ViewModel.UnSelectedElements);
+            // Navigates to a new schedule page, so it shows the values just committed instead of a
+            // cached page.
+            NavigateFreshScheduleAfterApply();
+        }
 
+        /// <summary>
+        /// Writes the product on the selected elements and clears it from the unselected ones.
+        /// </summary>
+        internal static void ApplyInOneTransaction(Product product, IEnumerable<RevitElement> selectedElements, IEnumerable<RevitElement> unselectedElements)
+        {
             Document doc = Startup.RevitCollectorService.GetDocument();
             // Applying and clearing share one transaction, so the whole change is one undo step in
             // Revit.
@@ -126,11 +135,11 @@ namespace ObveRa.Common
                 failureHandlingOptions.SetFailuresPreprocessor(new IgnoreWarningsPreprocessor());
                 tr.SetFailureHandlingOptions(failureHandlingOptions);
 
-                foreach (var image in ViewModel.SelectedElements)
+                foreach (var image in selectedElements)
                 {
                     image.ApplyProduct(product);
                 }
-                foreach (var image in ViewModel.UnSelectedElements)
+                foreach (var image in unselectedElements)
                 {
                     // Unselected elements have the product data cleared, so unchecking an element
                     // removes a product applied earlier.
@@ -138,9 +147,6 @@ namespace ObveRa.Common
                 }
                 tr.Commit();
             }
-            // Navigates to a new schedule page, so it shows the values just committed instead of a
-            // cached page.
-            NavigateFreshScheduleAfterApply();
         }
 
         private void ReturnToScheduleWithoutReload()

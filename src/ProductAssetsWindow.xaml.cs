@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Navigation;
-using Autodesk.Revit.DB;
 using ObveRa.Common.Models;
 using ObveRa.Common.ScheduleView;
 using ObveRa.Common.Utils;
@@ -46,7 +45,7 @@ namespace ObveRa.Common
         }
 
         /// <summary>
-        /// Applying and clearing share one transaction, so the change is one undo step in Revit.
+        /// Applies the choice the way the Map Materials page does, in one transaction.
         /// </summary>
         private void ApplySelection_Click(object sender, RoutedEventArgs e)
         {
@@ -56,25 +55,7 @@ namespace ObveRa.Common
                 return;
             }
 
-            Product product = ViewModel.SelectedProduct;
-            Document doc = Startup.RevitCollectorService.GetDocument();
-            using (Transaction tr = new Transaction(doc, "Apply Product"))
-            {
-                tr.Start();
-                var failureHandlingOptions = tr.GetFailureHandlingOptions();
-                failureHandlingOptions.SetFailuresPreprocessor(new IgnoreWarningsPreprocessor());
-                tr.SetFailureHandlingOptions(failureHandlingOptions);
-
-                foreach (var element in ViewModel.SelectedElements)
-                {
-                    element.ApplyProduct(product);
-                }
-                foreach (var element in ViewModel.UnSelectedElements)
-                {
-                    element.ClearProductData(product);
-                }
-                tr.Commit();
-            }
+            ApplyMaterialsWindow.ApplyInOneTransaction(ViewModel.SelectedProduct, ViewModel.SelectedElements, ViewModel.UnSelectedElements);
             ViewModel.SelectionApplied();
         }
 
