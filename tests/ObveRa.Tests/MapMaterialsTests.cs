@@ -1,4 +1,3 @@
-using System.Reflection;
 using Autodesk.Revit.DB;
 using ObveRa.Common;
 using ObveRa.Common.Forms.ViewModels.ScheduleViewModel;
@@ -21,30 +20,6 @@ public class MapMaterialsTests
     private const string PanelRow = "a0000000-0000-0000-0000-000000000003";
     private const string Tile = "b0000000-0000-0000-0000-000000000002";
     private const string TileRow = "a0000000-0000-0000-0000-000000000002";
-
-    /// <summary>
-    /// Stands in for ApiService, whose methods name MessageWindow (WPF) and can't be compiled here: the columns
-    /// come from the backend stand-in through ApiRepository. Product holds an ImageSource (WPF), so products can't
-    /// be read from JSON here: FetchProductsAsync answers with <see cref="Products"/> and keeps the column id lists it was asked for.
-    /// </summary>
-    public class ApiServiceWithoutWindows : DispatchProxy
-    {
-        public static List<Product> Products;
-        public static object[] ProductRequest;
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            if (method.Name != nameof(IApiService.FetchProductsAsync))
-                return typeof(ApiRepository).GetMethod(method.Name)!.Invoke(new ApiRepository(new HttpClient()), args);
-            ProductRequest = args;
-            return Task.FromResult(Products);
-        }
-    }
-
-    private static void UseApiWithoutWindows(params Product[] products)
-    {
-        ApiServiceWithoutWindows.Products = products.ToList();
-        typeof(Startup).GetProperty(nameof(Startup.ApiService))!.SetValue(null, DispatchProxy.Create<IApiService, ApiServiceWithoutWindows>());
-    }
 
     private static Product Product(string id, string row, string name) => new Product { ProductId = id, scheduleRowId = row, Name = name };
 
@@ -70,7 +45,7 @@ public class MapMaterialsTests
     {
         var host = new AddinHost();
         using var backend = new TestBackend().SignedIn();
-        UseApiWithoutWindows(Product(Oak, OakRow, "Oak Plank Flooring"), Product(Panel, PanelRow, "Acoustic Wall Panel"), Product(Tile, TileRow, "Porcelain Floor Tile"));
+        ApiWithoutWindows.Use();
         Link(host.DoorType, Oak, OakRow);
         Link(host.Concrete, Panel, PanelRow);
         Link(host.WallType, Tile, "a row of another schedule");
@@ -78,21 +53,21 @@ public class MapMaterialsTests
         // As Sync calls it: the linked types and the materials are read from the model.
         var refresh = await ScheduleProductRefreshService.RefreshAsync(Harbor);
         Assert.Equal(9, refresh.CustomColumns.Count);
-        Assert.Equal(Harbor, ApiServiceWithoutWindows.ProductRequest[0]);
-        // The columns' values are asked for: custom fields by id, Daldavel columns by feature id, special columns by id.
-        Assert.Equal(new[] { 6, 2, 1 }, ApiServiceWithoutWindows.ProductRequest.Skip(3).Select(ids => ((List<string>)ids).Count));
-        var oak = Assert.IsType<RevitType>(Assert.Single(refresh.Products[0].RevitElements));
-        Assert.Equal(("0915 x 2134mm", Oak), (oak.Name, oak.DaldavelProductId));
-        var concrete = Assert.IsType<RevitMaterial>(Assert.Single(refresh.Products[1].RevitElements));
+        var products = refresh.Products.ToDictionary(p => p.ProductId);
+        // The columns' values come with the products: custom fields, Daldavel columns by feature id, special columns.
+        Assert.Equal((6, 2, 1), (products[Oak].customColumns.Count, products[Oak].daldavelColumns.Count, products[Oak].specialColumns.Count));
+        var door = Assert.IsType<RevitType>(Assert.Single(products[Oak].RevitElements));
+        Assert.Equal(("0915 x 2134mm", Oak), (door.Name, door.DaldavelProductId));
+        var concrete = Assert.IsType<RevitMaterial>(Assert.Single(products[Panel].RevitElements));
         Assert.Equal(("Concrete", "Concrete"), (concrete.Name, concrete.Class));
-        Assert.Empty(refresh.Products[2].RevitElements);
+        Assert.Empty(products[Tile].RevitElements);
 
         // As the schedule calls it, with the elements it collected (families can't be built here: RevitFamily needs WPF).
         var collected = new List<RevitElement> { new RevitType(host.WallType), new RevitType(host.DoorType), new RevitMaterial(host.Concrete) };
-        refresh = await ScheduleProductRefreshService.RefreshAsync(Harbor, collected);
-        Assert.Same(collected[1], refresh.Products[0].RevitElements.Single());
-        Assert.Same(collected[2], refresh.Products[1].RevitElements.Single());
-        Assert.Empty(refresh.Products[2].RevitElements);
+        products = (await ScheduleProductRefreshService.RefreshAsync(Harbor, collected)).Products.ToDictionary(p => p.ProductId);
+        Assert.Same(collected[1], products[Oak].RevitElements.Single());
+        Assert.Same(collected[2], products[Panel].RevitElements.Single());
+        Assert.Empty(products[Tile].RevitElements);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Autodesk.Revit.DB;
 using ObveRa.Common;
 using ObveRa.Common.Repository;
@@ -19,39 +18,10 @@ public class SyncTests
     private const string ProjectId = "10000000-0000-0000-0000-000000000001";
     private const string OakRow = "a0000000-0000-0000-0000-000000000001";
 
-    /// <summary>
-    /// ApiService's methods that show MessageWindow (WPF) on error cannot be compiled here: their calls
-    /// go straight to the ApiRepository method they wrap (FetchProductsAsync wraps GetProductsAsync).
-    /// </summary>
-    public class ApiServiceWithoutWindows : DispatchProxy
-    {
-        private readonly ApiRepository repository = new ApiRepository(new HttpClient());
-        private readonly ApiService service = new ApiService(new ApiRepository(new HttpClient()));
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            var wrapped = typeof(ApiRepository).GetMethod(method.Name == "FetchProductsAsync" ? "GetProductsAsync" : method.Name);
-            return wrapped != null && wrapped.GetParameters().Length == args.Length ? wrapped.Invoke(repository, args) : method.Invoke(service, args);
-        }
-    }
-
-    /// <summary>Product.ProductImageUrl is an ImageSource (WPF): Product's JSON contract is built here without it.</summary>
-    private class SkipImageSource : Newtonsoft.Json.Serialization.DefaultContractResolver
-    {
-        protected override Newtonsoft.Json.Serialization.JsonContract CreateContract(Type objectType)
-        {
-            if (objectType != typeof(Product)) return base.CreateContract(objectType);
-            var contract = new Newtonsoft.Json.Serialization.JsonObjectContract(objectType) { DefaultCreator = () => new Product() };
-            foreach (var member in objectType.GetProperties().Where(p => p.Name != "ProductImageUrl"))
-                contract.Properties.Add(CreateProperty(member, Newtonsoft.Json.MemberSerialization.OptOut));
-            return contract;
-        }
-    }
-
     private static AddinHost Host(string keynoteDirection)
     {
         var host = new AddinHost();
-        Newtonsoft.Json.JsonConvert.DefaultSettings = () => new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new SkipImageSource() };
-        typeof(Startup).GetProperty(nameof(Startup.ApiService))!.SetValue(null, DispatchProxy.Create<IApiService, ApiServiceWithoutWindows>());
+        ApiWithoutWindows.Use();
         Startup.ProjectExtensibleStorage.SaveVariableToDocument("SelectedProjectId", ProjectId);
         ProjectSettingsService.SetValue("Sync.RevitKeynote", keynoteDirection);
         return host;
