@@ -27,6 +27,7 @@ namespace ObveRa.Common
         public ScheduleFrameWindow()
         {
             InitializeComponent();
+            Utils.Theme.ApplyDarkLightMode(Resources.MergedDictionaries[0]);
             AttachOwnerToRevit(this);
 
             // Detect user moves and recompute the content center
