@@ -25,7 +25,7 @@ namespace ObveRa.Common
                     File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {level} {message}{Environment.NewLine}");
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
             }
         }

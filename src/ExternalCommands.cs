@@ -380,6 +380,9 @@ namespace ObveRa.Common
 
             }
 
+            // The cleared session is signed in again, in the newly chosen environment.
+            Startup.RequestLogin();
+
             // The hard-update flag is reset before validation runs, so the check reflects only the
             // newly chosen environment.
             Startup.IsHardUpdateRequired = false;

@@ -48,9 +48,13 @@ namespace ObveRa.Common
             Mouse.OverrideCursor = Cursors.Wait;
             InitializeComponent();
             parentWindow = window;
-            // A page has no Closing event of its own: the guard runs on the host window's.
+            // A page has no Closing event of its own: the guard runs on the host window's while
+            // this page is the one shown.
             if (parentWindow != null)
-                parentWindow.Closing += WindowClosing;
+            {
+                Loaded += (_, __) => parentWindow.Closing += WindowClosing;
+                Unloaded += (_, __) => parentWindow.Closing -= WindowClosing;
+            }
             // Theme is applied before the view model is built because the view model receives the
             // same merged dictionary and reads resources from it.
             Theme.ApplyDarkLightMode(this.Resources.MergedDictionaries[0]);

@@ -82,6 +82,12 @@ namespace ObveRa.Common
             return Result.Succeeded;
         }
 
+        /// <summary>Opens the sign-in window (through Revit's external event).</summary>
+        public static void RequestLogin()
+        {
+            loginEvent?.Raise();
+        }
+
         public Result OnShutdown(UIControlledApplication application)
         {
             if (!string.IsNullOrEmpty(InstallerRoute))
@@ -119,6 +125,7 @@ namespace ObveRa.Common
             }
             catch (Exception ex)
             {
+                ConfigurationManager.SelectedProjectId = null;
                 AppLogger.Instance.AddEx(ex, "Read selected project");
             }
         }

@@ -77,7 +77,7 @@ public class SessionTests
         }
         catch (FileNotFoundException)
         {
-            // The version check it runs last names WPF's Dispatcher, which is not on this machine.
+            // It ends by opening the sign-in window and running the version check: both name WPF types, which this machine lacks.
         }
 
         Assert.Equal("production", ConfigurationManager.DaldavelEnvironment);
