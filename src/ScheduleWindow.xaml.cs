@@ -208,7 +208,9 @@ namespace ObveRa.Common
         {
             SyncWindow syncWindow = new SyncWindow();
             syncWindow.ShowDialog();
-            // The sync writes product data to the model and the last-sync time: show them.
+            // The sync writes product data to the model and the last-sync time: show them. As at
+            // the first load, the window can't close until the products are back.
+            ViewModel.CanCloseWindow = false;
             ViewModel.RefreshData();
         }
 
