@@ -101,6 +101,7 @@ namespace Autodesk.Revit.DB
         {
             Title = title; PathName = pathName ?? "";
             Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
+            ParameterBindings = new BindingMap(this);
             var c = Settings.Categories;
             c.Add(new Category(BuiltInCategory.OST_Walls, "Walls"));
             c.Add(new Category(BuiltInCategory.OST_Doors, "Doors"));
@@ -130,6 +131,7 @@ namespace Autodesk.Revit.DB
         public Settings Settings { get; } = new Settings();
         public View ActiveView { get; set; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; set; }
+        public BindingMap ParameterBindings { get; }
 
         /// <summary>Host helpers: number of Save / SynchronizeWithCentral calls, last sync options, and the transaction log ("Start:name", "Commit:name", "RollBack:name").</summary>
         public int SaveCount { get; private set; }

@@ -69,16 +69,25 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parameterId)
             => Parameters.FirstOrDefault(p => p.BuiltIn == parameterId) ?? LazyParameter(parameterId);
 
-        /// <summary>On element types and materials any Guid gives a writable text parameter, created on first access.</summary>
+        /// <summary>
+        /// A shared parameter bound to the element's category (see BindingMap) is created on first access and kept;
+        /// otherwise, on element types and materials, any Guid gives a writable text parameter, created on first access.
+        /// </summary>
         public Parameter get_Parameter(Guid guid)
         {
-            var p = Parameters.FirstOrDefault(x => x.GUID == guid);
+            var p = Parameters.FirstOrDefault(x => x.GUID == guid) ?? BoundParameter(d => d.GUID == guid);
             if (p == null && (this is ElementType || this is Material))
                 p = AddParameter(new Parameter(guid.ToString(), StorageType.String) { GUID = guid });
             return p;
         }
 
-        public Parameter LookupParameter(string name) => Parameters.FirstOrDefault(p => p.Name == name);
+        public Parameter LookupParameter(string name) => Parameters.FirstOrDefault(p => p.Name == name) ?? BoundParameter(d => d.Name == name);
+
+        private Parameter BoundParameter(Func<ExternalDefinition, bool> match)
+        {
+            var definition = Document?.ParameterBindings.BoundTo(this, match);
+            return definition == null ? null : AddParameter(new Parameter(definition.Name, definition.StorageType) { GUID = definition.GUID });
+        }
 
         /// <summary>Host helper: attaches a parameter to this element and returns it.</summary>
         public Parameter AddParameter(Parameter parameter)
@@ -253,7 +262,21 @@ namespace Autodesk.Revit.DB
 
     public class ElementSet { }
 
-    public class CategorySet { }
+    /// <summary>Categories without repeats (matched by id).</summary>
+    public class CategorySet : System.Collections.IEnumerable
+    {
+        private readonly List<Category> items = new List<Category>();
+        public bool IsEmpty => items.Count == 0;
+        public bool Contains(Category item) => item != null && items.Any(c => c.Id == item.Id);
+        /// <returns>False when the category was already in the set.</returns>
+        public bool Insert(Category item)
+        {
+            if (item == null || Contains(item)) return false;
+            items.Add(item);
+            return true;
+        }
+        public System.Collections.IEnumerator GetEnumerator() => items.GetEnumerator();
+    }
 }
 
 namespace Autodesk.Revit.DB.Architecture

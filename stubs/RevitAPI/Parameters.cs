@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (RevitAPI.dll): Parameter, StorageType and BuiltInParameter.
+// Stand-in for the Revit API (RevitAPI.dll): Parameter, StorageType, BuiltInParameter and parameter bindings.
 namespace Autodesk.Revit.DB
 {
     public enum BuiltInParameter
@@ -97,5 +97,67 @@ namespace Autodesk.Revit.DB
         };
 
         public override string ToString() => $"{Name}={Current}";
+    }
+
+    public abstract class Binding { }
+
+    public abstract class ElementBinding : Binding
+    {
+        protected ElementBinding(CategorySet categories) { Categories = categories ?? new CategorySet(); }
+        public CategorySet Categories { get; set; }
+    }
+
+    /// <summary>Gives the element types of the set's categories the parameter.</summary>
+    public class TypeBinding : ElementBinding
+    {
+        public TypeBinding(CategorySet categories) : base(categories) { }
+    }
+
+    /// <summary>Gives the elements (not types) of the set's categories the parameter, e.g. materials.</summary>
+    public class InstanceBinding : ElementBinding
+    {
+        public InstanceBinding(CategorySet categories) : base(categories) { }
+    }
+
+    /// <summary>
+    /// The document's parameter bindings, keyed by shared-parameter GUID. Insert (false when already bound)
+    /// and ReInsert need an open transaction and are undone by a rollback; the map keeps a copy of the
+    /// binding and get_Item returns a copy, so a changed category set counts only once re-inserted.
+    /// </summary>
+    public class BindingMap
+    {
+        private readonly Document document;
+        private readonly Dictionary<Guid, (ExternalDefinition definition, ElementBinding binding)> map
+            = new Dictionary<Guid, (ExternalDefinition, ElementBinding)>();
+        internal BindingMap(Document document) { this.document = document; }
+
+        public bool Contains(Definition key) => key is ExternalDefinition d && map.ContainsKey(d.GUID);
+        public Binding get_Item(Definition key)
+            => key is ExternalDefinition d && map.TryGetValue(d.GUID, out var v) ? Copy(v.binding) : null;
+        public bool Insert(Definition key, Binding item) => !Contains(key) && ReInsert(key, item);
+
+        public bool ReInsert(Definition key, Binding item)
+        {
+            if (!(key is ExternalDefinition definition) || !(item is ElementBinding binding))
+                throw new ArgumentException("Only shared-parameter definitions with element bindings are supported.");
+            document.RequireModifiable();
+            bool had = map.TryGetValue(definition.GUID, out var old);
+            map[definition.GUID] = (definition, Copy(binding));
+            document.RecordUndo(() => { if (had) map[definition.GUID] = old; else map.Remove(definition.GUID); });
+            return true;
+        }
+
+        /// <summary>The first bound definition matching <paramref name="match"/> whose binding covers the element: a type binding for types, an instance binding otherwise.</summary>
+        internal ExternalDefinition BoundTo(Element element, Func<ExternalDefinition, bool> match)
+            => element.Category == null ? null : map.Values
+                .Where(v => (v.binding is TypeBinding) == (element is ElementType) && v.binding.Categories.Contains(element.Category) && match(v.definition))
+                .Select(v => v.definition).FirstOrDefault();
+
+        private static ElementBinding Copy(ElementBinding binding)
+        {
+            var categories = new CategorySet();
+            foreach (Category c in binding.Categories) categories.Insert(c);
+            return binding is TypeBinding ? new TypeBinding(categories) : new InstanceBinding(categories);
+        }
     }
 }

@@ -206,28 +206,38 @@ public class SyncTests
     }
 
     [Fact]
-    public async Task ApplyToLinkedTypes_WritesEnabledParametersOnLinkedTypesAndMaterials()
+    public async Task ApplyToLinkedTypes_BindsTheLoadedEnabledParametersAndWritesThemOnLinkedTypesAndMaterials()
     {
         using var backend = new TestBackend().SignedIn();
         var host = Host("ToDaldavel");
         Link(host.WallType.Id, "1");
         Link(host.Concrete.Id, "3");
-        host.WallType.AddParameter("MH_Finish", "old", StorageType.String);
-        host.WallType.AddParameter("MH_Company_Spec", "keep", StorageType.String);
-        host.WallType.AddParameter("MH_Fire_Rating_min", 5.0, StorageType.Double);
-        host.Concrete.AddParameter("MH_M_Finish", "old", StorageType.String);
-        host.Concrete.AddParameter("MH_M_Fire_Rating_min", 0.0, StorageType.Double);
         var products = LinkedProducts(await ScheduleProductRefreshService.RefreshAsync(ProjectId));
         var defs = await SharedParametersSyncService.GetAvailableParametersAsync(ProjectId);
         Assert.Equal(0, MhSharedParametersApplyService.ApplyToLinkedTypes(host.Document, defs, products));
 
+        // Config Sync once loaded Company Spec too; only Finish and Fire Rating stay enabled.
         var enabled = defs.Where(d => d.RevitParamName is "MH_Finish" or "MH_Fire_Rating_min").Select(d => d.Id).ToHashSet();
+        string file = Path.Combine(Path.GetTempPath(), "obvera-sp-" + Guid.NewGuid().ToString("N") + ".txt");
+        var loaded = enabled.Append(defs.Single(d => d.RevitParamName == "MH_Company_Spec").Id).ToList();
+        Assert.True(SharedParametersSyncService.TryUpdateSharedParametersFile(defs, loaded, file, out _));
+        await SharedParametersSyncService.AppendAndLoadAsync(loaded, file);
         SharedParametersSyncService.SaveProjectState(new MhSharedParamsProjectState { EnabledParameterIds = enabled });
         Assert.Equal(3, MhSharedParametersApplyService.ApplyToLinkedTypes(host.Document, defs, products));
         Assert.Equal("Matte, Satin", host.WallType.LookupParameter("MH_Finish").AsString());
-        Assert.Equal("keep", host.WallType.LookupParameter("MH_Company_Spec").AsString());
-        Assert.Equal(5.0, host.WallType.LookupParameter("MH_Fire_Rating_min").AsDouble()); // the oak floor has no rating
+        Assert.Null(host.WallType.LookupParameter("MH_Company_Spec"));
+        Assert.False(host.WallType.LookupParameter("MH_Fire_Rating_min").HasValue); // bound, but the oak floor has no rating
         Assert.Equal("", host.Concrete.LookupParameter("MH_M_Finish").AsString()); // the panel's finish is empty
         Assert.Equal(60.0, host.Concrete.LookupParameter("MH_M_Fire_Rating_min").AsDouble());
+
+        // A second run with a door type linked extends the type binding instead of binding again.
+        Link(host.DoorType.Id, "1");
+        products = LinkedProducts(await ScheduleProductRefreshService.RefreshAsync(ProjectId));
+        Assert.Equal(4, MhSharedParametersApplyService.ApplyToLinkedTypes(host.Document, defs, products));
+        var group = host.Document.Application.OpenSharedParameterFile().Groups.get_Item("Daldavel Parameters");
+        var finish = Assert.IsType<TypeBinding>(host.Document.ParameterBindings.get_Item(group.Definitions.get_Item("MH_Finish")));
+        Assert.True(finish.Categories.Contains(host.WallType.Category) && finish.Categories.Contains(host.DoorType.Category));
+        Assert.IsType<InstanceBinding>(host.Document.ParameterBindings.get_Item(group.Definitions.get_Item("MH_M_Finish")));
+        Assert.False(host.Document.ParameterBindings.Contains(group.Definitions.get_Item("MH_Company_Spec")));
     }
 }
