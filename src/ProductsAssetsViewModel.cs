@@ -558,7 +558,7 @@ namespace ObveRa.Common
         public string SearchText
         {
             get => searchText;
-            set { searchText = value; OnPropertyChanged(nameof(SearchText)); UpdateVisibleItemGroups(); ItemsView?.Refresh(); UpdateEmptyStateAfterFilter(); }
+            set { searchText = value; OnPropertyChanged(nameof(SearchText)); ItemsView?.Refresh(); UpdateVisibleItemGroups(); UpdateEmptyStateAfterFilter(); }
         }
 
 

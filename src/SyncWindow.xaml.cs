@@ -39,7 +39,7 @@ namespace ObveRa.Common
             // Unlike the other dialog this indexes [0] without a check; it relies on the
             // dictionary declared in the window markup, which also holds SecondaryGray.
             Theme.ApplyDarkLightMode(Resources.MergedDictionaries[0]);
-            ViewModel = new ConfigSyncViewModel(Resources.MergedDictionaries.First());
+            ViewModel = new ConfigSyncViewModel(Resources.MergedDictionaries.First()) { ButtonProcess = "Sync" };
             DataContext = ViewModel;
             grayColour = (SolidColorBrush)Resources.MergedDictionaries.First()["SecondaryGray"];
 

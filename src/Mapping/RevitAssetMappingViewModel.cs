@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Input;
 using ObveRa.Common.Models;
 using ObveRa.Common.Service;
 
@@ -63,6 +64,7 @@ namespace ObveRa.Common.Mapping
             var refresh = await ScheduleProductRefreshService.RefreshAsync(selectedProjectId, RevitElements);
             customColumns = refresh.CustomColumns;
             products = refresh.Products;
+            CommandManager.InvalidateRequerySuggested();
             CanCloseWindow = true;
         }
 

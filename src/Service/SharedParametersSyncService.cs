@@ -575,16 +575,22 @@ namespace ObveRa.Common.Service
         }
 
         /// <summary>
-        /// Names listed here count as already present in the project, and matching ignores case.
+        /// A parameter is active in the project when the open document binds a definition of that name; matching ignores case.
         /// </summary>
-        private static readonly HashSet<string> StubParamsActiveInProject = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "MH_Company_Spec"
-        };
-
         private static bool IsParamActiveInProject(string revitParamName)
         {
-            return !string.IsNullOrWhiteSpace(revitParamName) && StubParamsActiveInProject.Contains(revitParamName);
+            Document doc = Startup.RevitCollectorService.GetDocument();
+            if (string.IsNullOrWhiteSpace(revitParamName) || doc == null)
+                return false;
+
+            DefinitionBindingMapIterator iterator = doc.ParameterBindings.ForwardIterator();
+            iterator.Reset();
+            while (iterator.MoveNext())
+            {
+                if (string.Equals(iterator.Key?.Name, revitParamName, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            return false;
         }
     }
 }

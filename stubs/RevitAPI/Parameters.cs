@@ -147,6 +147,8 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(map.Values.Select(v => (Definition)v.definition).ToList());
+
         /// <summary>The first bound definition matching <paramref name="match"/> whose binding covers the element: a type binding for types, an instance binding otherwise.</summary>
         internal ExternalDefinition BoundTo(Element element, Func<ExternalDefinition, bool> match)
             => element.Category == null ? null : map.Values
@@ -159,5 +161,16 @@ namespace Autodesk.Revit.DB
             foreach (Category c in binding.Categories) categories.Insert(c);
             return binding is TypeBinding ? new TypeBinding(categories) : new InstanceBinding(categories);
         }
+    }
+
+    public class DefinitionBindingMapIterator
+    {
+        private readonly List<Definition> keys;
+        private int index = -1;
+        internal DefinitionBindingMapIterator(List<Definition> keys) { this.keys = keys; }
+
+        public Definition Key => index >= 0 && index < keys.Count ? keys[index] : null;
+        public bool MoveNext() => ++index < keys.Count;
+        public void Reset() => index = -1;
     }
 }

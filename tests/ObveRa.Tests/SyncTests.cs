@@ -184,8 +184,8 @@ public class SyncTests
         Assert.True(SharedParametersSyncService.TryUpdateSharedParametersFile(defs, new[] { byName["MH_Finish"].Id }, file, out _));
         var enabled = new[] { "MH_Finish", "MH_Approval_Status", "MH_Company_Spec" }.Select(n => byName[n].Id).ToList();
         var pending = SharedParametersSyncService.GetPendingChanges(defs, enabled, file);
-        Assert.Equal(new[] { "Approval Status (MH_Approval_Status)" }, pending.NewFields);
-        Assert.Equal(new[] { "Finish (MH_Finish)" }, pending.ExistingFields); // Company Spec counts as active in the project
+        Assert.Equal(new[] { "Approval Status (MH_Approval_Status)", "Company Spec (MH_Company_Spec)" }, pending.NewFields); // the model binds neither
+        Assert.Equal(new[] { "Finish (MH_Finish)" }, pending.ExistingFields);
 
         Assert.True(SharedParametersSyncService.TryUpdateSharedParametersFile(defs, enabled, file, out _));
         var lines = File.ReadAllLines(file);
@@ -200,6 +200,18 @@ public class SyncTests
 
         await SharedParametersSyncService.AppendAndLoadAsync(enabled, file);
         Assert.Equal(Path.GetFullPath(file), SharedParametersSyncService.GetDocumentSharedParametersFilePath());
+        using (var tx = new Transaction(host.Document, "bind"))
+        {
+            tx.Start();
+            var categories = new CategorySet();
+            categories.Insert(host.WallType.Category);
+            var group = host.Document.Application.OpenSharedParameterFile().Groups.get_Item("Daldavel Parameters");
+            host.Document.ParameterBindings.Insert(group.Definitions.get_Item("MH_Company_Spec"), new TypeBinding(categories));
+            tx.Commit();
+        }
+        pending = SharedParametersSyncService.GetPendingChanges(defs, enabled, file); // a bound parameter is active, in neither list
+        Assert.Equal(new[] { "Finish (MH_Finish)", "Approval Status (MH_Approval_Status)" }, pending.ExistingFields);
+        Assert.Empty(pending.NewFields);
         SharedParametersSyncService.SaveProjectState(new MhSharedParamsProjectState { EnabledParameterIds = enabled.ToHashSet() });
         Assert.Equal(enabled.ToHashSet(), SharedParametersSyncService.ReadProjectState().EnabledParameterIds);
         Assert.Empty(SharedParametersSyncService.GetPendingChanges(defs, enabled, file).NewFields);
