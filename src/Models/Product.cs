@@ -66,28 +66,28 @@ namespace ObveRa.Common.Models
             var elementIdsToHighLight = new List<Element>();
             foreach (RevitElement item in RevitElements)
             {
-                elementIdsToHighLight.AddRange(Startup.RevitCollectorService.GetInstancesOfElementType(item.ElementId));
+                // A type that no longer resolves adds nothing.
+                elementIdsToHighLight.AddRange(Startup.RevitCollectorService.GetInstancesOfElementType(item.ElementId) ?? new List<Element>());
             }
 
             Startup.RevitCollectorService.HighlightElementsInCurrentView(elementIdsToHighLight);
         }
 
         /// <summary>
-        /// Stops at the first failing element; the exception is logged and not rethrown, so the
-        /// types before it keep the product data and the rest do not get it.
+        /// A failing element is logged and skipped, so the others still get the product data.
         /// </summary>
         public void ApplyProductToElement()
         {
-            try
+            foreach (RevitElement item in RevitElements)
             {
-                foreach (RevitElement item in RevitElements)
+                try
                 {
                     Startup.DaldavelService.ApplyProduct(this, item, true);
                 }
-            }
-            catch (Exception exception)
-            {
-                AppLogger.Instance.AddEx(exception, "Error applying product to element");
+                catch (Exception exception)
+                {
+                    AppLogger.Instance.AddEx(exception, "Error applying product to element");
+                }
             }
         }
     }

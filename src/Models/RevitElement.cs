@@ -149,7 +149,7 @@ namespace ObveRa.Common.Models
             {
                 var typeOfElement = Family as Autodesk.Revit.DB.ElementType;
                 Name = typeOfElement.FamilyName;
-                System.Drawing.Bitmap bitmap = elementType.GetPreviewImage(imgSize);
+                using System.Drawing.Bitmap bitmap = elementType.GetPreviewImage(imgSize);
                 Image = BitmapToImageSource(bitmap, 18, 18);
             }
 
@@ -162,7 +162,7 @@ namespace ObveRa.Common.Models
                 if (firstTypeId != null)
                 {
                     Autodesk.Revit.DB.FamilySymbol? firstType = Family.Document.GetElement(firstTypeId) as Autodesk.Revit.DB.FamilySymbol;
-                    System.Drawing.Bitmap bitmap = firstType!.GetPreviewImage(imgSize);
+                    using System.Drawing.Bitmap bitmap = firstType!.GetPreviewImage(imgSize);
                     Image = BitmapToImageSource(bitmap, 18, 18);
                 }
             }
@@ -182,10 +182,11 @@ namespace ObveRa.Common.Models
         internal override bool HighlightInstances()
         {
             var elementsToHighlight = new List<Element>();
-            // Throws if the family was built with a null type list.
-            foreach (RevitType type in RevitTypes!)
+            // A family built with a null type list has nothing to highlight; a type that no longer
+            // resolves adds nothing.
+            foreach (RevitType type in RevitTypes ?? new List<RevitType>())
             {
-                elementsToHighlight.AddRange(Startup.RevitCollectorService.GetInstancesOfElementType(type.ElementId));
+                elementsToHighlight.AddRange(Startup.RevitCollectorService.GetInstancesOfElementType(type.ElementId) ?? new List<Element>());
             }
 
             // Returns false without touching the view when no instances are placed.

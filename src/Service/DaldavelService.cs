@@ -74,6 +74,7 @@ namespace ObveRa.Common.Service
             }
             catch (System.Exception ex)
             {
+                AppLogger.Instance.AddEx(ex, "Error applying product to element");
                 return false;
             }
         }

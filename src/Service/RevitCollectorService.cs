@@ -102,11 +102,11 @@ namespace ObveRa.Common.Service
                         && c.AllowsBoundParameters).ToList();
 
             // Stair railings are added explicitly because they may not pass the material-quantity
-            // and bound-parameter checks above. The Contains check prevents a duplicate entry when
-            // they do pass.
+            // and bound-parameter checks above. The id check prevents a duplicate entry when they
+            // do pass: the category fetched here is another object than the one in the list.
             Category category = Category.GetCategory(document, BuiltInCategory.OST_StairsRailing);
 
-            if (category != null && !cats.Contains(category))
+            if (category != null && !cats.Any(c => c.Id == category.Id))
             {
                 cats.Add(category);
             }
@@ -146,13 +146,14 @@ namespace ObveRa.Common.Service
         // 프로젝트 변경할 때 바인딩할 수 있도록.
         public List<Family> GetFamiliesByCategory(Category category)
         {
-            // Several symbols share one family, so Distinct keeps one entry per family.
+            // Several symbols share one family, and each hands back its own Family object, so
+            // DistinctBy the family id keeps one entry per family.
             return new FilteredElementCollector(uiApplication.ActiveUIDocument.Document)
                 .OfClass(typeof(FamilySymbol))
                 .Cast<FamilySymbol>()
                 .Where(fs => fs.Category != null && fs.Category.Id == category.Id)
                 .Select(fs => fs.Family)
-                .Distinct()
+                .DistinctBy(f => f.Id)
                 .ToList();
         }
 
@@ -163,9 +164,10 @@ namespace ObveRa.Common.Service
             FilteredElementCollector collector = new FilteredElementCollector(GetDocument())
                 .WhereElementIsElementType();
 
-            // A null list, or any null entry in it, falls back to the default category set,
-            // because a null category would throw when its BuiltInCategory is read in the filter.
-            if (categories == null || categories.Any(x => x == null))
+            // A null or empty list, or any null entry in it, falls back to the default category
+            // set, because a null category would throw when its BuiltInCategory is read in the
+            // filter, and an empty list gives a filter with no members.
+            if (categories == null || categories.Count == 0 || categories.Any(x => x == null))
             {
                 logicalOrFilter = CategoryFilter(GetCategories());
             }

@@ -90,6 +90,7 @@ namespace ObveRa.Common.Service
             try
             {
                 Autodesk.Revit.ApplicationServices.Application app = doc.Application;
+                string previousPath = app.SharedParametersFilename;
                 if (!string.Equals(app.SharedParametersFilename, fullPath, StringComparison.OrdinalIgnoreCase))
                 {
                     app.SharedParametersFilename = fullPath;
@@ -117,6 +118,8 @@ namespace ObveRa.Common.Service
                     AppLogger.Instance.AddEx(readEx, "Revit could not read the shared parameters file");
                 }
 
+                // Revit is pointed back at the file it had, so an unreadable choice loses nothing.
+                app.SharedParametersFilename = previousPath;
                 errorMessage =
                     "Invalid File: Revit could not read the shared parameters file contents. Verify the file or browse to choose a different file.";
                 return false;

@@ -27,6 +27,9 @@ namespace ObveRa.Common.Utils
             // Copies the entries into a new list, so callers can add or remove entries without
             // changing prod.RevitElements.
             var _return = new List<RevitElement>();
+            // No product, no linked elements.
+            if (prod == null)
+                return _return;
             //keep revit elements
             for (int i = 0; i < prod.RevitElements.Count; i++)
             {
@@ -73,9 +76,9 @@ namespace ObveRa.Common.Utils
             {
                 ElementId levelId = null;
 
-                // LevelId takes precedence. The schedule level parameter is read only when LevelId
-                // is null.
-                if (element.LevelId != null)
+                // LevelId takes precedence. The schedule level parameter is read only when the
+                // element has no LevelId, which Revit reports as InvalidElementId.
+                if (element.LevelId != null && element.LevelId != ElementId.InvalidElementId)
                 {
                     levelId = element.LevelId;
                 }
@@ -344,11 +347,13 @@ namespace ObveRa.Common.Utils
                 }
             }
 
-            // Fallback to geometry surface area
+            // Fallback to geometry surface area, only when no material area was found, so a
+            // surface is not counted twice.
+            if (total > 0)
+                return total;
+
             foreach (var element in elements)
             {
-                // This computed area is added on top of the material areas above, not instead of
-                // them.
                 var param = element.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED); // Surface Area
                 if (param != null && param.HasValue && param.StorageType == StorageType.Double)
                 {

@@ -180,10 +180,14 @@ namespace ObveRa.Common.Utils
             window.Left = ownerTopLeft.X + ((ownerSize.X - width) / 2);
             window.Top = ownerTopLeft.Y + ((ownerSize.Y - height) / 2);
 
-            KeepOnScreen(window);
+            KeepOnScreen(window, width, height);
         }
 
-        private static void KeepOnScreen(Window window)
+        /// <summary>
+        /// Width and height are the ones the centring used, so a window not yet laid out is
+        /// clamped by its declared size.
+        /// </summary>
+        private static void KeepOnScreen(Window window, double width, double height)
         {
             // WorkArea is the primary monitor's area without the taskbar, in WPF units.
             Rect area = SystemParameters.WorkArea;
@@ -193,14 +197,14 @@ namespace ObveRa.Common.Utils
 
             // Left and top are clamped before right and bottom. Math.Max keeps a window larger
             // than the area pinned to the left or top edge instead of pushed off it.
-            if (window.Left + window.ActualWidth > area.Right)
+            if (window.Left + width > area.Right)
             {
-                window.Left = Math.Max(area.Left, area.Right - window.ActualWidth);
+                window.Left = Math.Max(area.Left, area.Right - width);
             }
 
-            if (window.Top + window.ActualHeight > area.Bottom)
+            if (window.Top + height > area.Bottom)
             {
-                window.Top = Math.Max(area.Top, area.Bottom - window.ActualHeight);
+                window.Top = Math.Max(area.Top, area.Bottom - height);
             }
         }
 

@@ -38,14 +38,15 @@ namespace ObveRa.Common.Utils
 
         public static string GetValue(string key)
         {
-            // The file is recreated here too in case it was deleted after startup.
-            if (!File.Exists(_configFile))
-            {
-                CreateDefaultConfig();
-            }
-
             lock (_locker)
             {
+                // The file is recreated here too in case it was deleted after startup; under the
+                // lock, so it is never written beside another read or save.
+                if (!File.Exists(_configFile))
+                {
+                    CreateDefaultConfig();
+                }
+
                 try
                 {
                     var config = OpenConfig();
@@ -62,13 +63,13 @@ namespace ObveRa.Common.Utils
 
         public static void SetValue(string key, string value)
         {
-            if (!File.Exists(_configFile))
-            {
-                CreateDefaultConfig();
-            }
-
             lock (_locker)
             {
+                if (!File.Exists(_configFile))
+                {
+                    CreateDefaultConfig();
+                }
+
                 try
                 {
                     var config = OpenConfig();

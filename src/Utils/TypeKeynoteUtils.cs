@@ -74,8 +74,9 @@ namespace ObveRa.Common.Utils
                 }
             }
 
-            // The file is only written when the table's current text for this key differs. After
-            // the write and reload, the text is resolved again, and the key is assigned only if
+            // The file is only written when the table's current text for this key differs; the
+            // table is reloaded even when the file already held the line, since the table may be
+            // stale. After the reload, the text is resolved again, and the key is assigned only if
             // the table now reports the requested text, so an element never points at a key whose
             // text failed to load.
             if (!string.IsNullOrWhiteSpace(keynoteText)
@@ -92,8 +93,8 @@ namespace ObveRa.Common.Utils
                 if (string.IsNullOrWhiteSpace(sourceFile))
                     return;
 
-                if (UpsertKeynoteLine(sourceFile, keynoteKey, keynoteText))
-                    ReloadKeynotes(doc);
+                UpsertKeynoteLine(sourceFile, keynoteKey, keynoteText);
+                ReloadKeynotes(doc);
 
                 if (!string.Equals(ResolveKeynoteText(doc, keynoteKey), keynoteText, StringComparison.Ordinal))
                     return;
@@ -388,6 +389,14 @@ namespace ObveRa.Common.Utils
                 KeynoteTable table = KeynoteTable.GetKeynoteTable(doc);
                 if (table == null)
                     return;
+
+                // Inside the caller's open transaction the table is reloaded there; a second
+                // Transaction would throw.
+                if (doc.IsModifiable)
+                {
+                    table.Reload(null);
+                    return;
+                }
 
                 using (Transaction tx = new Transaction(doc, "Reload Keynote Table"))
                 {

@@ -3,6 +3,7 @@ using ObveRa.Common;
 using ObveRa.Common.Repository;
 using ObveRa.Common.DTO;
 using ObveRa.Common.Models;
+using ObveRa.Common.ScheduleView;
 using ObveRa.Common.Service;
 using ObveRa.Common.Utils;
 using Xunit;
@@ -98,6 +99,24 @@ public class SyncTests
         Assert.Equal(("0915 x 2134mm", "2", "Level 1"), (Value(panel, "Revit Family & Type"), Value(panel, "Revit Count"), Value(panel, "Revit Level")));
         Assert.Equal("Oak Plank Flooring", host.WallType.get_Parameter(ConfigurationManager.ProductName).AsString());
         Assert.Equal("Last sync: just now", EpochHelper.GetElapsedSinceEpoch());
+    }
+
+    [Fact]
+    public void RevitLevelAndArea_ReadTheScheduleLevel_AndCountTheComputedAreaOnlyWithoutMaterialArea()
+    {
+        var host = new AddinHost();
+        // A hosted door has no LevelId (Revit reports InvalidElementId): its level is the schedule level.
+        Level level2 = host.Document.AddElement(new Level("Level 2"));
+        host.Document.AddElement(new FamilyInstance(host.DoorType)).AddParameter(BuiltInParameter.SCHEDULE_LEVEL_PARAM, level2.Id);
+        var door = new List<RevitElement> { new RevitType(host.DoorType) };
+        Assert.Equal("Level 1, Level 2", TagProcessing.GetRevitValue(TagProcessing.TagNames.Level, door, null));
+
+        // A wall with 40 SF of concrete, whose computed area is the same 40 SF.
+        var wall = host.Document.AddElement(new Element("Wall", BuiltInCategory.OST_Walls) { TypeElement = host.WallType });
+        wall.SetMaterialArea(host.Concrete.Id, 40);
+        wall.AddParameter(BuiltInParameter.HOST_AREA_COMPUTED, 40.0);
+        var linked = new List<RevitElement> { new RevitType(host.WallType), new RevitMaterial(host.Concrete) };
+        Assert.Equal("40", TagProcessing.GetRevitValue(TagProcessing.TagNames.Area, linked, null));
     }
 
     [Fact]
