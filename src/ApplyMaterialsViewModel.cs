@@ -477,15 +477,17 @@ namespace ObveRa.Common
                     typeItem.ButtonText = newSelectionState ? "Unselect" : "Select";
                 }
 
-                // Elements are added to SelectedElements or UnSelectedElements but never removed
-                // from the other list, so one element can appear in both.
+                // An element moved to SelectedElements or UnSelectedElements leaves the other
+                // list, so it is never in both.
                 if (newSelectionState)
                 {
+                    UnSelectedElements.Remove(type);
                     if (!SelectedElements.Contains(type))
                         SelectedElements.Add(type);
                 }
                 else
                 {
+                    SelectedElements.Remove(type);
                     if (!UnSelectedElements.Contains(type))
                         UnSelectedElements.Add(type);
                 }
@@ -507,6 +509,7 @@ namespace ObveRa.Common
 
             if (typeItem.Selected)
             {
+                SelectedElements.Remove(type);
                 unSelectedElements.Add(type); 
                 ToggleSelection(model, "Select", "Unselect");
                 return;
@@ -517,10 +520,11 @@ namespace ObveRa.Common
                 // The callback overload adds the type and flips the row only when the user
                 // continues.
                 WarningMessageWindow.Show("This Type is already assigned", "Do you want to re-assign it?", "Continue",
-                    () => { SelectedElements.Add(type); ToggleSelection(model, "Select", "Unselect"); });
+                    () => { unSelectedElements.Remove(type); SelectedElements.Add(type); ToggleSelection(model, "Select", "Unselect"); });
             }
             else
             {
+                unSelectedElements.Remove(type);
                 SelectedElements.Add(type);
                 ToggleSelection(model, "Select", "Unselect");
             }
@@ -555,10 +559,12 @@ namespace ObveRa.Common
 
             if (model.Selected)
             {
+                SelectedElements.Remove(element);
                 unSelectedElements.Add(element);
             }
             else
             {
+                unSelectedElements.Remove(element);
                 SelectedElements.Add(element);
             }
 
@@ -772,10 +778,10 @@ namespace ObveRa.Common
 
         private void UpdateFamiliesForSelection(string categoryName)
         {
-            // All elements of the category are listed by name, which can include types and
-            // duplicate names.
-            var families = RevitElements.OfType<RevitElement>().Where(x => x.CategoryName == categoryName).ToList();
-            var familyNames = families.Select(x => x.Name).ToList();
+            // The families of the category are listed by name, each name once: system types of
+            // one family each stand as a family of that name.
+            var families = RevitElements.OfType<RevitFamily>().Where(x => x.CategoryName == categoryName).ToList();
+            var familyNames = families.Select(x => x.Name).Distinct().ToList();
             familyNames.Insert(0, "Select All");
             Families = new ObservableCollection<string>(familyNames);
         }

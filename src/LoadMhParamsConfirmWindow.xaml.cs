@@ -25,6 +25,7 @@ namespace ObveRa.Common
 
         private bool _initialized;
         private bool _userMoved;
+        private bool _positioning; // true while PositionFromAnchor moves the window: not a user move
         private bool _madeVisible;
         private Point _anchor;
 
@@ -63,7 +64,7 @@ namespace ObveRa.Common
             LocationChanged += (_, __) =>
             {
                 if (!IsLoaded || ActualWidth <= 0 || ActualHeight <= 0) return;
-                if (!_initialized) return;
+                if (!_initialized || _positioning) return;
 
                 _userMoved = true;
                 _anchor = new Point(Left + ActualWidth / 2.0, Top + ActualHeight / 2.0);
@@ -220,8 +221,10 @@ namespace ObveRa.Common
             // With no measured size yet, the centre arithmetic would place the window's corner on
             // the anchor instead of its middle.
             if (ActualWidth <= 0 || ActualHeight <= 0) return;
+            _positioning = true;
             Left = _anchor.X - ActualWidth / 2.0;
             Top = _anchor.Y - ActualHeight / 2.0;
+            _positioning = false;
         }
 
         private static void AttachOwnerToRevit(Window window)

@@ -20,6 +20,7 @@ namespace ObveRa.Common
 
         private bool _initialized;
         private bool _userMoved;
+        private bool _positioning; // true while PositionFromAnchor moves the window: not a user move
         private bool _madeVisible;
 
         private Point _anchor;
@@ -57,7 +58,7 @@ namespace ObveRa.Common
 
                 // Moves made by our own first placement come before _initialized is set, so they
                 // are not taken as user moves.
-                if (!_initialized)
+                if (!_initialized || _positioning)
                     return;
 
                 _userMoved = true;
@@ -192,8 +193,10 @@ namespace ObveRa.Common
 
             // Centers on the anchor, e.g. anchor (960, 540) with size 400x200 gives Left 760, Top
             // 440.
+            _positioning = true;
             Left = _anchor.X - ActualWidth / 2;
             Top = _anchor.Y - ActualHeight / 2;
+            _positioning = false;
         }
 
         /// <summary>

@@ -940,15 +940,13 @@ namespace ObveRa.Common
             int order
         )
         {
-            // Throws when customProperties is null. GetCustomCategories passes it without
-            // checking, so a dialog built with null columns fails here.
+            // No columns, or fewer than order + 1, leave the slot without a column, so the tag is
+            // hidden: a schedule with fewer than three custom columns shows fewer tags.
             if (customProperties == null)
-                throw new ArgumentNullException(nameof(customProperties));
+                return null;
 
-            // Throws unless at least order + 1 columns exist. GetCustomCategories asks for orders
-            // 0, 1 and 2, so the dialog needs three or more custom columns.
             if (order < 0 || order >= customProperties.Count)
-                throw new ArgumentOutOfRangeException(nameof(order));
+                return null;
 
             string saved = Startup.ProjectExtensibleStorage
                                  .RetrieveVariableFromDocument(headerNumber);
@@ -1338,7 +1336,7 @@ namespace ObveRa.Common
                 EmptyButtonText = "Clear Filters";
                 EmptyButtonCommand = new RelayCommand(_ => ClearAllTagFilters(), null);
             }
-            else
+            else if (Items != null && Items.Any())
             {
                 EmptySchedulesVisibility = Visibility.Hidden;
             }
@@ -1384,6 +1382,10 @@ namespace ObveRa.Common
 
             // 3) Signal bound collections
             OnPropertyChanged(nameof(Items));
+
+            // The option lists are rebuilt unchecked below, so the filters they held go too.
+            foreach (var key in _activeFilters.Keys.ToList())
+                _activeFilters[key].Clear();
 
             // 4) Refresh the CollectionView so filters & sorts reapply
             ItemsView?.Refresh();
@@ -1481,6 +1483,9 @@ namespace ObveRa.Common
 
                 // Notify the UI that Items changed
                 OnPropertyChanged(nameof(Items));
+                // The option lists are rebuilt unchecked below, so the filters they held go too.
+                foreach (var key in _activeFilters.Keys.ToList())
+                    _activeFilters[key].Clear();
                 // Refresh the view so sorting/grouping picks up
                 ItemsView?.Refresh();
                 // Re‐apply “first‐in‐group” image/text logic
@@ -1620,11 +1625,13 @@ namespace ObveRa.Common
 
         private void AddToSelected()
         {
-            // Appends every selected element without checking for duplicates, so repeated toggles
-            // add the same elements again.
+            // Each element is listed once, and leaves the unselected list, so repeated toggles
+            // never leave it in both.
             foreach (RevitElement revitElement in selectedRevitElements)
             {
-                selectedElements.Add(revitElement);
+                unSelectedElements.Remove(revitElement);
+                if (!selectedElements.Contains(revitElement))
+                    selectedElements.Add(revitElement);
             }
         }
 
@@ -1632,7 +1639,9 @@ namespace ObveRa.Common
         {
             foreach (RevitElement revitElement in selectedRevitElements)
             {
-                unSelectedElements.Add(revitElement);
+                selectedElements.Remove(revitElement);
+                if (!unSelectedElements.Contains(revitElement))
+                    unSelectedElements.Add(revitElement);
             }
         }
 

@@ -21,6 +21,7 @@ namespace ObveRa.Common
         
         private bool _initialized;
         private bool _userMoved;
+        private bool _positioning; // true while PositionFromAnchor moves the window: not a user move
         private bool _madeVisible;
 
         private Point _anchor;
@@ -50,7 +51,7 @@ namespace ObveRa.Common
 
                 // Ignores the moves caused by our own first placement, so only later moves count
                 // as the user's.
-                if (!_initialized)
+                if (!_initialized || _positioning)
                     return;
 
                 _userMoved = true;
@@ -152,8 +153,10 @@ namespace ObveRa.Common
             if (ActualWidth <= 0 || ActualHeight <= 0)
                 return;
 
+            _positioning = true;
             Left = _anchor.X - ActualWidth / 2;
             Top = _anchor.Y - ActualHeight / 2;
+            _positioning = false;
         }
         
         private static void AttachOwnerToRevit(Window window)

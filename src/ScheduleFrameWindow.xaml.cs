@@ -15,6 +15,7 @@ namespace ObveRa.Common
     {
         bool _initialized;
         bool _userMoved;
+        bool _positioning; // true while PositionFromAnchor moves the window: not a user move
         bool _madeVisible;
         /// <summary>
         /// Window centre in DIPs; size changes keep the window centred on this point.
@@ -36,7 +37,7 @@ namespace ObveRa.Common
                 // Moves during initial sizing, before the first navigation finishes, are not
                 // counted as user moves.
                 if (!IsLoaded || ActualWidth <= 0 || ActualHeight <= 0) return;
-                if (!_initialized) return; // ignore move caused by initial sizing
+                if (!_initialized || _positioning) return; // ignore moves caused by initial sizing or re-centring
                 _userMoved = true;
                 _anchor = new Point(Left + ActualWidth / 2.0, Top + ActualHeight / 2.0);
             };
@@ -103,8 +104,10 @@ namespace ObveRa.Common
         void PositionFromAnchor()
         {
             if (ActualWidth <= 0 || ActualHeight <= 0) return;
+            _positioning = true;
             Left = _anchor.X - ActualWidth / 2.0;
             Top = _anchor.Y - ActualHeight / 2.0;
+            _positioning = false;
         }
 
         static void AttachOwnerToRevit(Window window)

@@ -185,16 +185,16 @@ namespace ObveRa.Common
         /// Picks the column shown in one of the three tag slots. A name saved in the document wins
         /// when it matches a column case-insensitively. "Empty" means the slot was cleared on
         /// purpose and yields null. A blank or unmatched saved name falls back to the column at
-        /// position order. Throws when order is past the end of the list, so a project with fewer
-        /// than three custom columns fails here.
+        /// position order. No columns, or order past the end of the list, yield null, so a project
+        /// with fewer than three custom columns shows fewer tags.
         /// </summary>
         private static ScheduleCustomColumn GetTagProperty(IReadOnlyList<ScheduleCustomColumn> customProperties, string headerNumber, int order)
         {
             if (customProperties == null)
-                throw new ArgumentNullException(nameof(customProperties));
+                return null;
 
             if (order < 0 || order >= customProperties.Count)
-                throw new ArgumentOutOfRangeException(nameof(order));
+                return null;
 
             var saved = Startup.ProjectExtensibleStorage.RetrieveVariableFromDocument(headerNumber);
             if (string.IsNullOrWhiteSpace(saved))
@@ -539,6 +539,9 @@ namespace ObveRa.Common
                     }
                 }
                 OnPropertyChanged(nameof(Items));
+                // The option lists are rebuilt unchecked below, so the filters they held go too.
+                foreach (var key in _activeFilters.Keys.ToList())
+                    _activeFilters[key].Clear();
                 ItemsView?.Refresh();
                 UpdateVisibleItemGroups();
                 UpdateUniqueTags();
@@ -1103,6 +1106,9 @@ namespace ObveRa.Common
                 }
             }
             OnPropertyChanged(nameof(Items));
+            // The option lists are rebuilt unchecked below, so the filters they held go too.
+            foreach (var key in _activeFilters.Keys.ToList())
+                _activeFilters[key].Clear();
             ItemsView?.Refresh();
             UpdateVisibleItemGroups();
             UpdateUniqueTags();
@@ -1331,7 +1337,7 @@ namespace ObveRa.Common
                 EmptyButtonText = "Clear Filters";
                 EmptyButtonCommand = new RelayCommand(_ => ClearAllTagFilters(), null);
             }
-            else
+            else if (Items != null && Items.Any())
             {
                 EmptySchedulesVisibility = Visibility.Collapsed;
             }

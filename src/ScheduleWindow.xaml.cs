@@ -71,12 +71,12 @@ namespace ObveRa.Common
                 // Column visibility
                 if (e.PropertyName == nameof(ViewModel.Tag01Visibility))
                     ToggleColumn(Tag01Column, ViewModel.Tag01Visibility == Visibility.Visible, insertIndex: 2);
-                // All three tag columns are inserted at index 2, so the column shown most recently
-                // ends up leftmost among them.
+                // A tag column goes in at index 2, after the tag columns before it that are shown,
+                // so the three keep their order whichever is shown first.
                 if (e.PropertyName == nameof(ViewModel.Tag02Visibility))
-                    ToggleColumn(Tag02Column, ViewModel.Tag02Visibility == Visibility.Visible, insertIndex: 2);
+                    ToggleColumn(Tag02Column, ViewModel.Tag02Visibility == Visibility.Visible, insertIndex: dataGrid.Columns.Contains(Tag01Column) ? 3 : 2);
                 if (e.PropertyName == nameof(ViewModel.Tag03Visibility))
-                    ToggleColumn(Tag03Column, ViewModel.Tag03Visibility == Visibility.Visible, insertIndex: 2);
+                    ToggleColumn(Tag03Column, ViewModel.Tag03Visibility == Visibility.Visible, insertIndex: 2 + new[] { Tag01Column, Tag02Column }.Count(dataGrid.Columns.Contains));
 
                 // Only the transition to true is acted on; the cursor is never set back to wait
                 // from here when CanCloseWindow turns false again.
@@ -246,8 +246,10 @@ namespace ObveRa.Common
                 if (ReferenceEquals(child, parent))
                     return true;
                 // VisualTreeHelper.GetParent only accepts Visual or Visual3D, so a content element
-                // such as a Run reached from DirectlyOver would throw here.
-                child = VisualTreeHelper.GetParent(child);
+                // such as a Run reached from DirectlyOver goes up its logical parent instead.
+                child = child is Visual || child is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(child)
+                    : LogicalTreeHelper.GetParent(child);
             }
             return false;
         }

@@ -31,6 +31,7 @@ public partial class SelectProjectWindow : Window
 
     private bool _initialized;
     private bool _userMoved;
+    private bool _positioning; // true while PositionFromAnchor moves the window: not a user move
     private bool _madeVisible;
 
     private Point _anchor;
@@ -58,7 +59,7 @@ public partial class SelectProjectWindow : Window
             if (!IsLoaded || ActualWidth <= 0 || ActualHeight <= 0)
                 return;
 
-            if (!_initialized)
+            if (!_initialized || _positioning)
                 return;
 
             _userMoved = true;
@@ -275,8 +276,10 @@ public partial class SelectProjectWindow : Window
         if (ActualWidth <= 0 || ActualHeight <= 0)
             return;
 
+        _positioning = true;
         Left = _anchor.X - ActualWidth / 2;
         Top = _anchor.Y - ActualHeight / 2;
+        _positioning = false;
     }
 
     /// <summary>

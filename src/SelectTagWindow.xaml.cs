@@ -23,17 +23,17 @@ namespace ObveRa.Common
             ViewModel = new SelectTagViewModel(listProperties, this.Resources.MergedDictionaries[0]);
             ViewModel.Items = listProperties;
             this.DataContext = ViewModel;
-            // Passing true for handledEventsToo means this handler runs even after the ListBox or
-            // inner controls have handled the wheel.
+            // The wheel is taken on its way down, before the ListBox or the scroll viewer itself
+            // scroll, so each step scrolls once.
             AddHandler(
-                UIElement.MouseWheelEvent,
+                UIElement.PreviewMouseWheelEvent,
                 new MouseWheelEventHandler(Window_MouseWheel),
                 true);
             Loaded += Window_Loaded;
         }
 
         /// <summary>
-        /// Routes mouse wheel events anywhere in the window to the main scroll viewer, including events already handled by child controls.
+        /// Routes mouse wheel events anywhere in the window to the main scroll viewer, in place of the child controls' own scrolling.
         /// </summary>
         private void Window_MouseWheel(object sender, MouseWheelEventArgs e)
         {

@@ -26,6 +26,7 @@ namespace ObveRa.Common
 
         private bool _initialized;
         private bool _userMoved;
+        private bool _positioning; // true while PositionFromAnchor moves the window: not a user move
         private bool _madeVisible;
         private Point _anchor;
 
@@ -48,7 +49,7 @@ namespace ObveRa.Common
             LocationChanged += (_, __) =>
             {
                 if (!IsLoaded || ActualWidth <= 0 || ActualHeight <= 0) return;
-                if (!_initialized) return;
+                if (!_initialized || _positioning) return;
 
                 _userMoved = true;
                 _anchor = new Point(Left + ActualWidth / 2.0, Top + ActualHeight / 2.0);
@@ -381,8 +382,10 @@ namespace ObveRa.Common
         private void PositionFromAnchor()
         {
             if (ActualWidth <= 0 || ActualHeight <= 0) return;
+            _positioning = true;
             Left = _anchor.X - ActualWidth / 2.0;
             Top = _anchor.Y - ActualHeight / 2.0;
+            _positioning = false;
         }
 
         private void TryMakeVisible()

@@ -21,6 +21,7 @@ namespace ObveRa.Common
 
         // If user drags it, we stop re-centering on size changes (but we still initialize once)
         private bool _userMoved;
+        private bool _positioning; // true while PositionFromAnchor moves the window: not a user move
 
         /// <summary>
         /// Guards the fade-in so opacity is raised to 1 once, even though the Loaded handler can
@@ -60,7 +61,7 @@ namespace ObveRa.Common
 
                 // Moves made by the initial PositionFromAnchor arrive here before _initialized is
                 // set, so they are not counted as user moves.
-                if (!_initialized)
+                if (!_initialized || _positioning)
                     return;
 
                 _userMoved = true;
@@ -180,8 +181,10 @@ namespace ObveRa.Common
             if (ActualWidth <= 0 || ActualHeight <= 0)
                 return;
 
+            _positioning = true;
             Left = _anchor.X - (ActualWidth / 2.0);
             Top = _anchor.Y - (ActualHeight / 2.0);
+            _positioning = false;
         }
 
         private static void AttachOwnerToRevit(Window window)

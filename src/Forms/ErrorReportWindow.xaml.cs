@@ -31,6 +31,7 @@ namespace ObveRa.Common.Forms
         private bool _sending; // disables the action button while a report send is in flight
         private bool _initialized; // true once the initial position has been computed (gates drag/resize detection)
         private bool _userMoved; // true once the user has dragged the window; stops re-anchoring on size changes
+        private bool _positioning; // true while PositionFromAnchor moves the window: not a user move
         private bool _madeVisible; // true once the window has been revealed at its final position
 
         // Initial placement: the window is centered on the Revit main window. Revit's screen rect is
@@ -71,7 +72,7 @@ namespace ObveRa.Common.Forms
             LocationChanged += (_, __) =>
             {
                 if (!IsLoaded || ActualWidth <= 0 || ActualHeight <= 0) return; // ignore pre-measure / zero sizes
-                if (!_initialized) return; // programmatic initial placement done only after layout settles
+                if (!_initialized || _positioning) return; // programmatic initial placement done only after layout settles
                 _userMoved = true;
                 // Keeps the anchor on the dragged center, so any later PositionFromAnchor leaves
                 // the window where the user put it.
@@ -267,8 +268,10 @@ namespace ObveRa.Common.Forms
         private void PositionFromAnchor()
         {
             if (ActualWidth <= 0 || ActualHeight <= 0) return; // not measured yet; wait for next pass
+            _positioning = true;
             Left = _anchor.X - ActualWidth / 2.0;
             Top = _anchor.Y - ActualHeight / 2.0;
+            _positioning = false;
         }
 
         /// <summary>
